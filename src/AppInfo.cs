@@ -1,0 +1,18 @@
+using System;
+using System.IO;
+
+namespace Chorus {
+    static class AppInfo {
+        // The WebView profile, the settings, the games list and downloaded updates all live here.
+        // Read on each use, so a run (or a test) that points XDG_DATA_HOME elsewhere under Mono
+        // gets its own folder.
+        public static string DataDir {
+            get {
+                string dir = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Chorus");
+                Directory.CreateDirectory(dir);
+                return dir;
+            }
+        }
+    }
+}
