@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -159,6 +160,7 @@ namespace Microsoft.Web.WebView2.Core {
             Directory.CreateDirectory(env.UserDataFolder);
             string portFile = Path.Combine(env.UserDataFolder, "DevToolsActivePort");
             File.Delete(portFile);
+            EndLeftover(env.UserDataFolder);
             web.browser = Process.Start(new ProcessStartInfo(env.Browser,
                 "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking"
                 + " --disable-component-update --disable-sync --remote-debugging-port=0"
@@ -204,6 +206,25 @@ namespace Microsoft.Web.WebView2.Core {
             web.Settings.Agent = (string)version["userAgent"];
             env.BrowserVersionString = ((string)version["product"]).Split('/').Last();
             return web;
+        }
+
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] buffer, int size);
+
+        // A browser left behind by a host that was killed still holds the profile, and a new one
+        // would hand over to it and quit; the lock names its process, which is ended first.
+        static void EndLeftover(string userDataFolder) {
+            var target = new byte[256];
+            int n = readlink(Path.Combine(userDataFolder, "SingletonLock"), target, target.Length);
+            if (n <= 0) return;
+            string owner = Encoding.UTF8.GetString(target, 0, n);
+            try {
+                Process old = Process.GetProcessById(int.Parse(owner.Substring(owner.LastIndexOf('-') + 1)));
+                if (old.ProcessName.StartsWith("chrom")) {
+                    old.Kill();
+                    old.WaitForExit(5000);
+                }
+            } catch (Exception) { }   // already gone
         }
 
         internal void Stop() {
