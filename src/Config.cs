@@ -16,9 +16,7 @@ namespace Chorus {
             try {
                 return new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(
                     File.ReadAllText(FilePath)) ?? new Dictionary<string, string>();
-            } catch (IOException) {
-                return new Dictionary<string, string>();
-            } catch (System.ArgumentException) {   // a damaged file counts as empty
+            } catch (IOException) {   // no settings yet
                 return new Dictionary<string, string>();
             }
         }
@@ -37,7 +35,7 @@ namespace Chorus {
         // The normal-window rectangle as "x,y,width,height".
         public static Rectangle? Bounds {
             get {
-                string[] p = (Get("bounds", "") ?? "").Split(',');
+                string[] p = Get("bounds", "").Split(',');
                 int x, y, w, h;
                 if (p.Length == 4 && int.TryParse(p[0], out x) && int.TryParse(p[1], out y)
                     && int.TryParse(p[2], out w) && int.TryParse(p[3], out h))

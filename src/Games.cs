@@ -34,9 +34,7 @@ namespace Chorus {
                 try {
                     return new JavaScriptSerializer().Deserialize<List<Game>>(File.ReadAllText(FilePath))
                            ?? new List<Game>();
-                } catch (IOException) {
-                    return new List<Game>();
-                } catch (ArgumentException) {   // a damaged file counts as empty
+                } catch (IOException) {   // no list yet
                     return new List<Game>();
                 }
             }
