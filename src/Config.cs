@@ -15,7 +15,7 @@ namespace Chorus {
         static Dictionary<string, string> Load() {
             try {
                 return new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(
-                    File.ReadAllText(FilePath)) ?? new Dictionary<string, string>();
+                    File.ReadAllText(FilePath));
             } catch (IOException) {   // no settings yet
                 return new Dictionary<string, string>();
             }

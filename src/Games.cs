@@ -32,8 +32,7 @@ namespace Chorus {
         public static List<Game> Registered {
             get {
                 try {
-                    return new JavaScriptSerializer().Deserialize<List<Game>>(File.ReadAllText(FilePath))
-                           ?? new List<Game>();
+                    return new JavaScriptSerializer().Deserialize<List<Game>>(File.ReadAllText(FilePath));
                 } catch (IOException) {   // no list yet
                     return new List<Game>();
                 }

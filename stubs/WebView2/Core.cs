@@ -169,7 +169,7 @@ namespace Microsoft.Web.WebView2.Core {
                 + " \"--user-data-dir=" + env.UserDataFolder + "\" " + env.Arguments + " about:blank") {
                 UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true,
             });
-            web.browser.ErrorDataReceived += (s, e) => { };   // Chromium's log is not ours to show
+            // Chromium's log is read and dropped: it is not ours to show.
             web.browser.BeginErrorReadLine();
             web.browser.BeginOutputReadLine();
             AppDomain.CurrentDomain.ProcessExit += (s, e) => web.Stop();
