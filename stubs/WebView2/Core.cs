@@ -367,7 +367,7 @@ namespace Microsoft.Web.WebView2.Core {
         }
 
         public async void Navigate(string uri) {
-            lastError = null;
+            // The error text comes before the load event of the error page it belongs to.
             lastError = Text(await Send("Page.navigate", new { url = uri }), "errorText");
         }
 
