@@ -31,7 +31,8 @@ namespace ChorusServer {
             while (true) {
                 HttpListenerContext c = http.GetContext();
                 string path = c.Request.Url.AbsolutePath;
-                FileInfo latest = Latest(releases);
+                // The releases folder is read only for the feed, so a new file counts at once.
+                FileInfo latest = path.StartsWith("/download/windows/") ? Latest(releases) : null;
                 try {
                     if (path == "/") Reply(c, "text/html; charset=utf-8", page);
                     else if (path == "/icons/icon-192.png") Reply(c, "image/png", avatar);
