@@ -39,6 +39,8 @@ namespace Chorus {
         struct FLASHWINFO { public uint cbSize; public IntPtr hwnd; public uint dwFlags, uCount, dwTimeout; }
         [DllImport("user32.dll")]
         static extern bool FlashWindowEx(ref FLASHWINFO pwfi);
+        [DllImport("user32.dll")]
+        static extern bool DestroyIcon(IntPtr icon);
 
         public MainForm(string server, string smokeFile, bool background) {
             this.server = server;
@@ -479,8 +481,10 @@ namespace Chorus {
             tray.Icon = badgeIcon ?? baseIcon;
             // The taskbar overlay gets a full-size red badge with no app icon beneath; count 0
             // removes it.
-            Taskbar.SetOverlay(Handle, count > 0 ? MakeBadge(null, count) : null,
-                               count > 0 ? count + " unread" : "");
+            Icon mark = count > 0 ? MakeBadge(null, count) : null;
+            Taskbar.SetOverlay(Handle, mark, count > 0 ? count + " unread" : "");
+            // The taskbar keeps its own copy of the overlay.
+            if (mark != null) mark.Dispose();
             if (old != null) old.Dispose();
         }
 
@@ -506,7 +510,13 @@ namespace Chorus {
                                                        LineAlignment = StringAlignment.Center })
                         g.DrawString(text, font, Brushes.White, r, sf);
                 }
-                return Icon.FromHandle(bmp.GetHicon());
+                // Icon.FromHandle never frees the handle, so the icon handed out is an owned copy
+                // that Dispose frees, and the handle itself is destroyed here.
+                IntPtr handle = bmp.GetHicon();
+                Icon badge;
+                using (Icon unowned = Icon.FromHandle(handle)) badge = (Icon)unowned.Clone();
+                DestroyIcon(handle);
+                return badge;
             }
         }
 
@@ -966,7 +976,7 @@ namespace Chorus {
                 + ",\"pttKey\":" + pttVk
                 + ",\"hook\":" + (hook != IntPtr.Zero ? "true" : "false") + "}";
             File.WriteAllText(smokeFile, "{\"ok\":" + (ok ? "true" : "false")
-                + ",\"error\":\"" + error + "\""
+                + ",\"error\":" + new JavaScriptSerializer().Serialize(error)
                 + ",\"page\":" + (page ?? "null")
                 + ",\"app\":" 
                 + app

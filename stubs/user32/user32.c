@@ -1,8 +1,9 @@
 /* Stand-in for Windows' user32.dll, built off Windows as libuser32.so beside Chorus.exe, where
  * Mono finds it for [DllImport("user32.dll")]. It has exactly the entry points Chorus calls:
  * the low-level keyboard hook fed by SendInput alone (nothing reads the X keyboard), key state,
- * FlashWindowEx (there is no taskbar to flash), and the list of top-level windows, read from
- * the X server of $DISPLAY. */
+ * FlashWindowEx (there is no taskbar to flash), DestroyIcon, and the list of top-level windows,
+ * read from the X server of $DISPLAY. */
+#include <dlfcn.h>
 #include <stdint.h>
 #include <string.h>
 #include <X11/Xlib.h>
@@ -27,6 +28,13 @@ static HOOKPROC hook;
 static unsigned char down[256];
 
 int FlashWindowEx(void *info) { (void)info; return 1; }
+
+/* Under Mono an icon handle from Bitmap.GetHicon is a libgdiplus image, so that is what frees it. */
+int DestroyIcon(void *icon) {
+    void *gdiplus = dlopen("libgdiplus.so.0", RTLD_LAZY);
+    int (*dispose)(void *) = gdiplus ? (int (*)(void *))dlsym(gdiplus, "GdipDisposeImage") : NULL;
+    return dispose != NULL && dispose(icon) == 0;
+}
 
 intptr_t SetWindowsHookExW(int id, HOOKPROC proc, void *module, uint32_t thread) {
     (void)module; (void)thread;
