@@ -155,7 +155,7 @@ namespace Chorus {
             cw.NavigationCompleted += (s, e) => {
                 // While the data: offline page is already showing, a further failure does not
                 // rebuild it.
-                if (!e.IsSuccess && !IsAppPage(cw.Source))
+                if (!e.IsSuccess && !IsOfflinePage(cw.Source))
                     ShowOffline(e.WebErrorStatus.ToString());
                 else if (e.IsSuccess && IsOurs(cw.Source) && !loadedOnce) {
                     loadedOnce = true;
@@ -200,7 +200,7 @@ namespace Chorus {
                    || uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase);
         }
 
-        static bool IsAppPage(string uri) {
+        static bool IsOfflinePage(string uri) {
             return uri != null && uri.StartsWith("data:", StringComparison.Ordinal);
         }
 
