@@ -614,7 +614,7 @@ namespace Chorus {
             if (nCode >= 0 && keybinds.Count > 0) {
                 // The hook's lParam points at a KBDLLHOOKSTRUCT whose first field is the
                 // virtual-key code, so a plain 32-bit read at offset 0 is enough.
-                int vk = System.Runtime.InteropServices.Marshal.ReadInt32(lParam);
+                int vk = Marshal.ReadInt32(lParam);
                 // WM_SYSKEYDOWN (0x0104) arrives instead of WM_KEYDOWN while Alt is held or on
                 // F10, so both count as a press.
                 bool down = wParam == (IntPtr)0x0100 || wParam == (IntPtr)0x0104;   // WM_KEYDOWN / WM_SYSKEYDOWN
@@ -644,7 +644,7 @@ namespace Chorus {
             // Push-to-talk is matched separately from the keybind table, so a key bound to both
             // fires both.
             if (nCode >= 0 && pttVk != 0
-                && System.Runtime.InteropServices.Marshal.ReadInt32(lParam) == pttVk) {
+                && Marshal.ReadInt32(lParam) == pttVk) {
                 bool down = wParam == (IntPtr)0x0100 || wParam == (IntPtr)0x0104;   // WM_KEYDOWN / WM_SYSKEYDOWN
                 bool up = wParam == (IntPtr)0x0101 || wParam == (IntPtr)0x0105;
                 if (down && !pttDown) {
@@ -895,14 +895,14 @@ namespace Chorus {
                     smokeIgnoreFocus = true;   // the fallback models an unfocused app
                     // 24 bytes is the 64-bit KBDLLHOOKSTRUCT: four 32-bit fields and a
                     // pointer-sized extra field. It is zeroed, then vkCode goes at offset 0.
-                    IntPtr buf = System.Runtime.InteropServices.Marshal.AllocHGlobal(24);
+                    IntPtr buf = Marshal.AllocHGlobal(24);
                     for (int i = 0; i < 24; i += 4)
-                        System.Runtime.InteropServices.Marshal.WriteInt32(buf, i, 0);
-                    System.Runtime.InteropServices.Marshal.WriteInt32(buf, 0x83);   // VK_F20
+                        Marshal.WriteInt32(buf, i, 0);
+                    Marshal.WriteInt32(buf, 0x83);   // VK_F20
                     // nCode 0 is HC_ACTION, the only code OnKey acts on.
                     OnKey(0, (IntPtr)0x0100, buf);   // WM_KEYDOWN
                     OnKey(0, (IntPtr)0x0101, buf);   // WM_KEYUP
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(buf);
+                    Marshal.FreeHGlobal(buf);
                     await Task.Delay(1000);
                 }
                 string mutedAfter = await web.CoreWebView2.ExecuteScriptAsync(
