@@ -311,7 +311,7 @@ namespace Chorus {
             object v;
             // Only a real JSON true counts. The string "true", the number 1, a missing key or a
             // null map all read as false.
-            return m != null && m.TryGetValue(k, out v) && v is bool && (bool)v;
+            return m != null && m.TryGetValue(k, out v) && v is bool b && b;
         }
 
         static long Number(Dictionary<string, object> m, string k) {
@@ -328,8 +328,8 @@ namespace Chorus {
             Dictionary<string, object> m = overlayData;
             var people = new List<OverlayForm.Person>();
             object ps;
-            if (m != null && m.TryGetValue("people", out ps) && ps is System.Collections.ArrayList) {
-                foreach (object o in (System.Collections.ArrayList)ps) {
+            if (m != null && m.TryGetValue("people", out ps) && ps is System.Collections.ArrayList list) {
+                foreach (object o in list) {
                     Dictionary<string, object> p = o as Dictionary<string, object>;
                     if (p != null)
                         people.Add(new OverlayForm.Person {
@@ -577,8 +577,8 @@ namespace Chorus {
         void SetKeybinds(Dictionary<string, object> m) {   // "keybinds" message from the web app
             var list = new List<Keybind>();
             object binds;
-            if (m.TryGetValue("binds", out binds) && binds is System.Collections.IEnumerable) {
-                foreach (object o in (System.Collections.IEnumerable)binds) {
+            if (m.TryGetValue("binds", out binds) && binds is System.Collections.IEnumerable entries) {
+                foreach (object o in entries) {
                     var d = o as Dictionary<string, object>;
                     if (d == null) continue;
                     int vk = KeyboardHook.VirtualKey(Str(d, "code"));
@@ -750,9 +750,9 @@ namespace Chorus {
         void SendGamesList() {
             var payload = new Dictionary<string, object> {
                 { "current", GameJson(currentGame) },
-                { "registered", Games.Registered.Select(g => (object)new Dictionary<string, object> {
+                { "registered", Games.Registered.Select(g => new Dictionary<string, object> {
                     { "exe", g.Exe }, { "name", g.Name }, { "off", g.Off } }).ToList() },
-                { "running", lastRunning.Select(r => (object)new Dictionary<string, object> {
+                { "running", lastRunning.Select(r => new Dictionary<string, object> {
                     { "exe", r.Exe }, { "name", r.Name }, { "title", r.Title } }).ToList() },
             };
             Run("window.chorusApp && window.chorusApp.gamesList && window.chorusApp.gamesList("

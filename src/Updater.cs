@@ -35,8 +35,8 @@ namespace Chorus {
                 string json;
                 try {
                     json = await web.DownloadStringTaskAsync(server + "/download/windows/latest.json");
-                } catch (WebException e) when (e.Response is HttpWebResponse
-                        && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.NotFound) {
+                } catch (WebException e) when (e.Response is HttpWebResponse response
+                        && response.StatusCode == HttpStatusCode.NotFound) {
                     return null;
                 }
                 var feed = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
