@@ -128,9 +128,7 @@ namespace Chorus {
             // DevTools open only when the variable is exactly "1".
             cw.Settings.AreDevToolsEnabled =
                 Environment.GetEnvironmentVariable("CHORUS_DEVTOOLS") == "1";
-            // The version text "1.4.0" is also written out in UpdateReady and SendUpdateToPage;
-            // keep all three the same.
-            cw.Settings.UserAgent = cw.Settings.UserAgent + " ChorusWindows/1.4.0";
+            cw.Settings.UserAgent = cw.Settings.UserAgent + " ChorusWindows/" + AppInfo.Version;
 
             cw.DocumentTitleChanged += (s, e) => {
                 string t = cw.DocumentTitle;
@@ -387,7 +385,7 @@ namespace Chorus {
             if (manual) {
                 string notes = string.IsNullOrEmpty(r.Notes) ? "" : "\n\n" + r.Notes;
                 if (MessageBox.Show(this, "Chorus " + r.Version + " for Windows is ready (you have "
-                        + "1.4.0)." + notes + "\n\nUpdate now? Chorus restarts afterwards.",
+                        + AppInfo.Version + ")." + notes + "\n\nUpdate now? Chorus restarts afterwards.",
                         "Chorus", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                     Updater.Install(this, r);
                 return;
@@ -409,7 +407,7 @@ namespace Chorus {
             var payload = new Dictionary<string, object> {
                 { "version", pendingUpdate.Version },
                 { "notes", pendingUpdate.Notes },
-                { "current", "1.4.0" },
+                { "current", AppInfo.Version },
             };
             Run("window.chorusApp && window.chorusApp.updateReady && window.chorusApp.updateReady("
                 + new JavaScriptSerializer().Serialize(payload) + ")");

@@ -8,9 +8,6 @@ using System.Windows.Forms;
 
 namespace Chorus {
     static class Updater {
-        // This build; MainForm writes the same version in its own texts.
-        const string Current = "1.4.0";
-
         // Periodic (silent) or manual check: a found release goes to the form, and a manual
         // check also says when there is nothing newer or the check failed.
         public static async Task CheckAsync(MainForm form, string server, bool manual) {
@@ -25,7 +22,7 @@ namespace Chorus {
             }
             if (r != null) form.UpdateReady(r, manual);
             else if (manual)
-                MessageBox.Show(form, "Chorus " + Current + " is up to date.", "Chorus",
+                MessageBox.Show(form, "Chorus " + AppInfo.Version + " is up to date.", "Chorus",
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
@@ -41,7 +38,7 @@ namespace Chorus {
                 }
                 var feed = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
                 var version = Convert.ToString(feed["version"]);
-                if (new Version(version) <= new Version(Current)) return null;
+                if (new Version(version) <= new Version(AppInfo.Version)) return null;
                 // The url may be relative to the server.
                 var url = new Uri(new Uri(server + "/"), Convert.ToString(feed["url"]));
                 string dir = Path.Combine(AppInfo.DataDir, "Updates");
