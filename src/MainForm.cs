@@ -369,9 +369,6 @@ namespace Chorus {
         string announcedUpdate;
         bool balloonIsUpdate;
         ToolStripMenuItem updateItem;
-        /// <summary>
-        /// 21,600,000 ms = 6 h.
-        /// </summary>
         readonly System.Windows.Forms.Timer updateTimer =
             new System.Windows.Forms.Timer { Interval = 21600000 };   // every 6 hours
 
@@ -976,14 +973,13 @@ namespace Chorus {
             File.WriteAllText(smokeFile, "{\"ok\":" + (ok ? "true" : "false")
                 + ",\"error\":" + new JavaScriptSerializer().Serialize(error)
                 + ",\"page\":" + (page ?? "null")
-                + ",\"app\":" 
-                + app
+                + ",\"app\":" + app
                 + ",\"game\":" + (smokeGame ?? "null")
                 + ",\"gamesPage\":" + (gamesPage ?? "null")
                 + ",\"keybind\":" + (smokeKeybind ?? "null")
                 + ",\"update\":" + (smokeUpdate ?? "null")
                 + ",\"overlay\":" + (smokeOverlay ?? "null")
-                + ",\"webview\":\"" + web.CoreWebView2.Environment.BrowserVersionString + "\"" + "}");
+                + ",\"webview\":\"" + web.CoreWebView2.Environment.BrowserVersionString + "\"}");
             // Because smokeFile is set, closing skips the hide-to-tray path and the process ends.
             Quit();
         }
